@@ -85,12 +85,13 @@ namespace Mono.Linker.Steps
     /// <summary>
     /// Applies the link xml resources embedded in the loaded assemblies by adding a step for each
     /// before marking; the resource is removed from a linked assembly when resources are stripped.
+    /// The class library is passed over: its descriptors are written for another linker.
     /// </summary>
     public class BlacklistStep : BaseStep
     {
         protected override void ProcessAssembly(AssemblyDefinition assembly)
         {
-            if (Annotations.GetAction(assembly) == AssemblyAction.Skip)
+            if (Annotations.GetAction(assembly) == AssemblyAction.Skip || LinkContext.IsCoreAssembly(assembly.Name.Name))
                 return;
             foreach (var resource in assembly.MainModule.Resources.OfType<EmbeddedResource>().Where(IsLinkXml).ToList())
             {
@@ -326,7 +327,11 @@ namespace Mono.Linker.Steps
             yield return item;
             if (item is IGenericParameterProvider generic && generic.HasGenericParameters)
                 foreach (var parameter in generic.GenericParameters)
+                {
                     yield return parameter;
+                    foreach (var constraint in parameter.Constraints)
+                        yield return constraint;
+                }
             if (item is MethodDefinition method)
             {
                 yield return method.MethodReturnType;
@@ -596,9 +601,10 @@ namespace Mono.Linker.Steps
                 Annotations.SetAction(assembly, facade && Context.KeepTypeForwarderOnlyAssemblies ? AssemblyAction.Copy : AssemblyAction.Delete);
                 return;
             }
+            // Attributes go first, while the types they name can still be resolved.
+            foreach (var item in new ICustomAttributeProvider[] { assembly, module }.Concat(module.GetTypes().SelectMany(t => new ICustomAttributeProvider[] { t }.Concat(t.Methods).Concat(t.Fields).Concat(t.Properties).Concat(t.Events))))
+                SweepAttributes(item);
             SweepTypes(module.Types);
-            SweepAttributes(assembly);
-            SweepAttributes(module);
         }
 
         void SweepTypes(IList<TypeDefinition> types)
@@ -628,8 +634,6 @@ namespace Mono.Linker.Steps
                     @event.RemoveMethod = Kept(@event.RemoveMethod);
                     @event.InvokeMethod = Kept(@event.InvokeMethod);
                 }
-                foreach (var member in new ICustomAttributeProvider[] { type }.Concat(type.Methods).Concat(type.Fields).Concat(type.Properties).Concat(type.Events))
-                    SweepAttributes(member);
             }
         }
 
@@ -677,6 +681,8 @@ namespace Mono.Linker.Steps
                 case AssemblyAction.Link:
                     if (Context.RegenerateGuid)
                         assembly.MainModule.Mvid = Guid.NewGuid();
+                    // Precompiled native code no longer matches the linked IL, so only the IL is written.
+                    assembly.MainModule.Attributes = (assembly.MainModule.Attributes | ModuleAttributes.ILOnly) & ~ModuleAttributes.ILLibrary;
                     var symbols = Annotations.GetSymbolReader(assembly);
                     WriteAssembly(assembly, Context.OutputDirectory, new WriterParameters { WriteSymbols = symbols != null, SymbolWriterProvider = symbols?.GetWriterProvider() });
                     break;

@@ -89,7 +89,8 @@ namespace AlreTro.Steps
 		/// <summary>
 		/// Caches one Exception constructor reference per module so each module imports it once.
 		/// Inside the core library itself the definition is used directly, since importing is not
-		/// needed there.
+		/// needed there. A core library that forwards System.Exception (a facade) leads to the
+		/// assembly that defines it.
 		/// </summary>
 		private MethodReference GetImportedExceptionCtor(TypeDefinition type)
 		{
@@ -99,7 +100,7 @@ namespace AlreTro.Steps
 				return importedExceptionCtor;
 
 			var corlib = Context.Resolve(type.Module.TypeSystem.CoreLibrary);
-			var exceptionType = corlib.MainModule.GetType("System.Exception");
+			var exceptionType = corlib.MainModule.GetType("System.Exception") ?? corlib.MainModule.ExportedTypes.FirstOrDefault(t => t.FullName == "System.Exception")?.Resolve();
 			if (exceptionType == null)
 				throw new InvalidOperationException(string.Format("Unable to resolve System.Exception in {0}", corlib.Name.Name));
 

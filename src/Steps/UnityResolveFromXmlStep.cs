@@ -73,7 +73,7 @@ namespace AlreTro.Steps
             if (TaggedWithDisabledFeature(iterator.Current))
                 return;
             
-            if (GetIgnoreIfUnreferenced(iterator.Current) && Context.HasAssembly(assembly.Name.Name))
+            if (GetIgnoreIfUnreferenced(iterator.Current) && !Context.HasAssembly(assembly.Name.Name))
                 return;
             
             base.ProcessAssembly(assembly, iterator);
