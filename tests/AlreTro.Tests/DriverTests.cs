@@ -100,19 +100,19 @@ namespace AlreTro.Tests
         }
 
         [Fact]
-        public void PauseWaitsForTheFileToBeDeletedAtStartAndEnd()
+        public async Task PauseWaitsForTheFileToBeDeletedAtStartAndEnd()
         {
             var run = Task.Run(() => Run("-a=" + SampleDll, Runtime, OutArg, "--enable-pause"));
             var pauseFile = Path.Combine(Out, "AlreTro-DeleteToResume.txt");
             for (var pause = 0; pause < 2; pause++)
             {
                 while (!File.Exists(pauseFile))
-                    Task.Delay(50).Wait();
+                    await Task.Delay(50);
                 Assert.False(run.IsCompleted);
                 File.Delete(pauseFile);
-                Task.Delay(1500).Wait();
+                await Task.Delay(1500);
             }
-            Assert.Equal(0, run.Result.Code);
+            Assert.Equal(0, (await run).Code);
             Assert.True(File.Exists(Path.Combine(Out, "Sample.dll")));
         }
     }
