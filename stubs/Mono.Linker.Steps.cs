@@ -379,9 +379,7 @@ namespace Mono.Linker.Steps
                         MarkType(argument);
                     return;
                 case FunctionPointerType pointer:
-                    MarkType(pointer.ReturnType);
-                    foreach (var parameter in pointer.Parameters)
-                        MarkType(parameter.ParameterType);
+                    MarkSignature(pointer);
                     return;
                 case IModifierType modified:
                     MarkType(modified.ModifierType);
@@ -499,11 +497,16 @@ namespace Mono.Linker.Steps
                     MarkDefinition(method);
         }
 
+        void MarkSignature(IMethodSignature signature)
+        {
+            MarkType(signature.ReturnType);
+            foreach (var parameter in signature.Parameters)
+                MarkType(parameter.ParameterType);
+        }
+
         void ProcessMethod(MethodDefinition method)
         {
-            MarkType(method.ReturnType);
-            foreach (var parameter in method.Parameters)
-                MarkType(parameter.ParameterType);
+            MarkSignature(method);
             foreach (var overridden in method.Overrides)
                 MarkMethod(overridden);
             if (!method.HasBody)
@@ -526,9 +529,7 @@ namespace Mono.Linker.Steps
                         MarkField(field);
                         break;
                     case CallSite site:
-                        MarkType(site.ReturnType);
-                        foreach (var parameter in site.Parameters)
-                            MarkType(parameter.ParameterType);
+                        MarkSignature(site);
                         break;
                 }
             }
