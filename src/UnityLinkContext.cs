@@ -6,6 +6,7 @@ using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Mono.Cecil.Mdb;
 using Mono.Linker;
+using NiceIO;
 using Unity.IL2CPP.Common.Profiles;
 
 namespace AlreTro
@@ -25,12 +26,13 @@ namespace AlreTro
         public HashSet<string> DontPreserveFeatures { get; } = new HashSet<string>();
 
         /// <summary>
-        /// True when another loaded assembly references the named one, so the inputs or their
-        /// references brought it in; an assembly that only a link xml file loaded is not counted.
+        /// True when the named assembly is an input or another loaded assembly references it, so the
+        /// inputs or their references brought it in; one that only a link xml file loaded is not.
         /// </summary>
         public bool HasAssembly(string name)
         {
-            return GetAssemblies().Any(a => a.Name.Name != name && a.MainModule.AssemblyReferences.Any(r => r.Name == name));
+            return (LinkerOptions.IncludeAssembly ?? new NPath[0]).Any(a => a.FileNameWithoutExtension == name)
+                || GetAssemblies().Any(a => a.Name.Name != name && a.MainModule.AssemblyReferences.Any(r => r.Name == name));
         }
 
         /// <summary>

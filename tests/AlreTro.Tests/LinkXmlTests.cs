@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.Loader;
+using Mono.Cecil;
 using Xunit;
 
 namespace AlreTro.Tests
@@ -37,12 +38,17 @@ namespace AlreTro.Tests
             Assert.Contains("Unable to find the file for the assembly named 'Missing", output);
             Assert.Contains(missing, output);
 
+            var extra = Directory.CreateDirectory(Path.Combine(Dir, "extra")).FullName;
+            var unreferenced = AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition("Extra", new Version(1, 0)), "Extra", ModuleKind.Dll);
+            unreferenced.MainModule.Types.Add(new TypeDefinition("E", "IKept", TypeAttributes.Public | TypeAttributes.Interface | TypeAttributes.Abstract));
+            unreferenced.Write(Path.Combine(extra, "Extra.dll"));
             var rules = Xml("rules.xml", @"<type fullname=""Sample.Unused"" feature=""off""/></assembly>
-                <assembly fullname=""Missing"" ignoreIfMissing=""1""/><assembly fullname=""Sample"" ignoreIfUnreferenced=""1"" preserve=""all""/>
-                <assembly fullname=""System.Private.CoreLib"" ignoreIfUnreferenced=""1""><type fullname=""System.Runtime.Remoting.ObjectHandle""/>");
-            Assert.Equal(0, Run("-a=" + SampleDll, "-p=link:Sample", "-p=link:System.Private.CoreLib", Runtime, OutArg, "-x=" + rules, "--disable-preserve-feature=off").Code);
+                <assembly fullname=""Missing"" ignoreIfMissing=""1""/><assembly fullname=""Extra"" ignoreIfUnreferenced=""1"" preserve=""all""/>
+                <assembly fullname=""Sample"" ignoreIfUnreferenced=""1""><type fullname=""Sample.XmlKept""/>");
+            Assert.Equal(0, Run("-a=" + SampleDll, "-p=link:Sample", Runtime, "-d=" + extra, OutArg, "-x=" + rules, "--disable-preserve-feature=off").Code);
             Assert.Null(Output("Sample.dll").GetType("Sample.Unused"));
-            Assert.NotNull(Output("System.Private.CoreLib.dll").GetType("System.Runtime.Remoting.ObjectHandle"));
+            Assert.NotNull(Output("Sample.dll").GetType("Sample.XmlKept"));
+            Assert.False(File.Exists(Path.Combine(Out, "Extra.dll")));
         }
 
         [Fact]
