@@ -24,7 +24,7 @@ namespace AlreTro
                 var linkerUri = new System.Uri(typeof(LinkerOptions).Assembly.CodeBase);
                 var linkerDirectory = linkerUri.LocalPath;
                 linkerDirectory = linkerDirectory + System.Uri.UnescapeDataString(linkerUri.Fragment);
-                return linkerDirectory.ToNPath();
+                return linkerDirectory.ToNPath().Parent;
             }
         }
 

@@ -76,11 +76,12 @@ namespace AlreTro
 
         public AssemblyNameReference ResolveName(AssemblyNameReference name)
         {
-            // Windows Runtime names are returned as given, without resolving them.
+            // Windows Runtime names are returned as given, without resolving them. An assembly that
+            // is not found while unresolved assemblies are ignored gives null.
             if (name.IsWindowsRuntime)
                 return name;
 
-            return Resolve(name).Name;
+            return Resolve(name)?.Name;
         }
 
     }
