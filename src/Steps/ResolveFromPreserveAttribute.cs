@@ -58,21 +58,21 @@ namespace AlreTro.Steps
 				MarkTypeForPreserveAttribute(nestedType, context);
 		}
 
-		private static bool HasPreserveAttribute(ICustomAttributeProvider type)
+		private static bool HasPreserveAttribute(ICustomAttributeProvider provider)
 		{
-			return type.CustomAttributes.Any(c => IsPreserveAttribute(c.AttributeType));
+			return provider.CustomAttributes.Any(c => IsPreserveAttribute(c.AttributeType));
 		}
 
 		/// <summary>
 		/// Matched by simple name rather than full name, so any namespace's PreserveAttribute
 		/// counts. A base type that cannot be resolved ends the search as false.
 		/// </summary>
-		public static bool IsPreserveAttribute(TypeReference arg)
+		public static bool IsPreserveAttribute(TypeReference attributeType)
 		{
-			if (arg.Name == "PreserveAttribute")
+			if (attributeType.Name == "PreserveAttribute")
 				return true;
 
-			var derivedAttributeDefinition = arg.Resolve();
+			var derivedAttributeDefinition = attributeType.Resolve();
 			if (derivedAttributeDefinition == null)
 				return false;
 
