@@ -22,9 +22,9 @@ namespace AlreTro
                 // CodeBase is a URI. LocalPath drops a '#' and anything after it, so the unescaped
                 // fragment is appended again to rebuild paths that contain '#'.
                 var linkerUri = new System.Uri(typeof(LinkerOptions).Assembly.CodeBase);
-                var linkerDirectory = linkerUri.LocalPath;
-                linkerDirectory = linkerDirectory + System.Uri.UnescapeDataString(linkerUri.Fragment);
-                return linkerDirectory.ToNPath().Parent;
+                var linkerAssemblyPath = linkerUri.LocalPath;
+                linkerAssemblyPath = linkerAssemblyPath + System.Uri.UnescapeDataString(linkerUri.Fragment);
+                return linkerAssemblyPath.ToNPath().Parent;
             }
         }
 

@@ -36,19 +36,19 @@ namespace AlreTro.Steps
 
             // The source is the input module's path with its extension swapped, so "Foo.winmd"
             // looks for "Foo.dll" beside it.
-            var originalWindowsMetadataFilepath = Path.ChangeExtension(GetOriginalAssemblyFileInfo(assembly).FullName, ".dll");
-            if (!File.Exists(originalWindowsMetadataFilepath))
+            var originalDllFilepath = Path.ChangeExtension(GetOriginalAssemblyFileInfo(assembly).FullName, ".dll");
+            if (!File.Exists(originalDllFilepath))
                 return;
             
             var dllOutputFilepath = Path.ChangeExtension(GetAssemblyFileName(assembly, directory), ".dll");
 
             // File.Copy throws when source and destination are the same file, which happens when
             // output goes to the input directory.
-            if (Path.GetFullPath(originalWindowsMetadataFilepath) == Path.GetFullPath(dllOutputFilepath))
+            if (Path.GetFullPath(originalDllFilepath) == Path.GetFullPath(dllOutputFilepath))
                 return;
 
             // Overwrite so a .dll left from an earlier run is replaced.
-            File.Copy(originalWindowsMetadataFilepath, dllOutputFilepath, true);
+            File.Copy(originalDllFilepath, dllOutputFilepath, true);
         }
 
         static FileInfo GetOriginalAssemblyFileInfo(AssemblyDefinition assembly)
