@@ -55,7 +55,7 @@ namespace AlreTro
         [HelpDetails("Flag to indicate a more aggressive approach to stripping.")]
         public static bool Aggressive;
 
-[HideFromHelp]
+        [HideFromHelp]
         [OptionAlias("m")]
         public static string[] Parameter;
 
@@ -110,7 +110,7 @@ namespace AlreTro
         [HelpDetails("Disables stripping of embedded link xml resources after they have been processed")]
         public static bool DisableStripResources = false;
 
-[HideFromHelp]
+        [HideFromHelp]
         public static bool SkipUnresolved = false;
 
         [HelpDetails("The class library profile to link against")]
@@ -150,7 +150,7 @@ namespace AlreTro
             Out = null;
             CoreAction = AssemblyAction.Skip;
             AdditionalAction = null;
-            CustomStep  = null;
+            CustomStep = null;
             IncludeLinkXml = null;
             IncludeAssembly = null;
             IncludeXApi = null;
@@ -340,7 +340,7 @@ namespace AlreTro
             I18n = "none";
             CoreAction = AssemblyAction.Link;
             IncludeProfileDescriptors = true;
-            LinkSymbols =  true;
+            LinkSymbols = true;
             SkipUnresolved = true;
             if (Aggressive)
             {
