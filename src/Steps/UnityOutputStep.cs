@@ -25,8 +25,9 @@ namespace AlreTro.Steps
         protected override void DeleteAssembly(AssemblyDefinition assembly, string directory)
         {
             base.DeleteAssembly(assembly, directory);
-            if (File.Exists(Path.ChangeExtension(GetAssemblyFileName(assembly, directory), ".dll")) && assembly.MainModule.MetadataKind == MetadataKind.WindowsMetadata)
-                File.Delete(Path.ChangeExtension(GetAssemblyFileName(assembly, directory), ".dll"));
+            var dllOutputFilepath = Path.ChangeExtension(GetAssemblyFileName(assembly, directory), ".dll");
+            if (File.Exists(dllOutputFilepath) && assembly.MainModule.MetadataKind == MetadataKind.WindowsMetadata)
+                File.Delete(dllOutputFilepath);
         }
 
         void CopyDllFileIfNeeded(AssemblyDefinition assembly, string directory)
